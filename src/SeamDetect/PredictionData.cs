@@ -1,0 +1,137 @@
+using Microsoft.ML.Data;
+using System.Collections.Generic;
+using System.Linq;
+using MathNet.Numerics.Statistics;
+using Accord.Math;
+using System;
+
+namespace Tlsd.AI.SeamDetect
+{
+    public class PredictionData
+    {
+        [ColumnName("789")]
+        [VectorType(1, 3, 240, 240, 8)]
+        public float[] Identity { get; set; }
+
+        [ColumnName("output")]
+        [VectorType(1, 226800, 8)]
+        public float[] Identity0 { get; set; }
+
+        [ColumnName("1072")]
+        [VectorType(1, 3, 120, 120, 8)]
+        public float[] Identity1 { get; set; }
+
+        [ColumnName("1355")]
+        [VectorType(1, 3, 60, 60, 8)]
+        public float[] Identity2 { get; set; }
+
+        private readonly string[] labels = new string[] { "right", "left", "ring"};
+        public List<float[]> GetResults(float scoreThreshold = 0.001f, float iouThreshold = 0.1f, float finalThreshold = 0.1f)
+        {
+            var clsColNum = labels.Length;
+            var outputList = new List<float[]> { Identity0, Identity, Identity1, Identity2 };
+            var output = outputList[0];
+            // Each row has 8 values: cx, cy, w, h, objectness, then one score per label. The
+            // "output" tensor gives 226800 rows.
+            var output2 = new float[output.Length / (clsColNum + 5), clsColNum + 5];
+            // BlockCopy counts bytes, so float length is multiplied by 4.
+            System.Buffer.BlockCopy(output, 0, output2, 0, output.Length * 4);
+            var results = new List<float[]> { };
+            for (int i = 0; i < output2.Rows(); i++)
+            {
+                //1、Filter out low score result
+                if (output2[i, 4] > scoreThreshold)
+                {
+                    var clsScore = output2.GetRow(i).Skip(5).ToArray();
+                    //2、Filter out boxes containing no seams
+                    if ((float)clsScore.Maximum() * output2[i, 4] > finalThreshold)
+                    {
+                        // This converts centre and size to corners, e.g. cx 100, w 20 gives x1 90,
+                        // x2 110.
+                        var x1 = output2[i, 0] - output2[i, 2] / 2;
+                        var x2 = output2[i, 0] + output2[i, 2] / 2;
+                        var y1 = output2[i, 1] - output2[i, 3] / 2;
+                        var y2 = output2[i, 1] + output2[i, 3] / 2;
+                        // Layout is {x1, y1, x2, y2, class index, score}. Only the first five
+                        // values are kept after NMS.
+                        results.Add(new float[] { x1, y1, x2, y2, clsScore.IndexOf(clsScore.Maximum()), (float)clsScore.Maximum() * output2[i, 4] });
+                    }
+                }
+            }
+            //3、Use NMS to remove duplicate boxes,按得分排序
+            var finalResults = new List<float[]> { };
+            // Greedy NMS: boxes are taken from highest score down. Each kept box nulls every
+            // remaining box that overlaps it above iouThreshold.
+            results = results.OrderByDescending(x => x[5]).ToList();
+            int count_zero = 0;
+            int count_one = 0;
+            for (int i = 0; i < results.Count; i++)
+            {
+                var res = results[i];
+                if (res == null)
+                {
+                    continue;
+                }
+                
+                    finalResults.Add(res.Take(5).ToArray());
+                    results[i] = null;
+                    // Boxes already kept or removed are null and map to NaN, so they are skipped.
+                    var boxes = results.Select(bbox => bbox == null ? float.NaN : BoxIoU(res, bbox)).ToList();
+                    for (int j = 0; j < boxes.Count; j++)
+                    {
+                        if (float.IsNaN(boxes[j]))
+                        {
+                            continue;
+                        }
+                        if (boxes[j] > iouThreshold)
+                        {
+                            results[j] = null;
+                        }
+                    }
+            }
+            
+            //4、按目标框接缝类型计数
+            foreach (var res in finalResults)
+            {
+                if (res[4] == 0)
+                {
+                    count_zero += 1;
+                }
+                else if (res[4] == 1)
+                {
+                    count_one += 1;
+                }
+            }
+            //以数量最多的类作为筛选依据
+            var classChoose = count_zero > count_one ? 0 : 1;
+            for (int i = 0; i < finalResults.Count; i++)
+            {
+                if (finalResults[i][4] != classChoose && finalResults[i][4] != 2)
+                {
+                    finalResults.RemoveAt(i);
+                    // This steps back so the element shifted into index i is still checked.
+                    i -= 1;
+                }
+            }
+            return finalResults;
+        }
+        private static float box_area(float[] box)
+        {
+            return (box[2] - box[0]) * (box[3] - box[1]);
+        }
+        private static float BoxIoU(float[] boxes1, float[] boxes2)
+        {
+            var area1 = box_area(boxes1);
+            var area2 = box_area(boxes2);
+            var leftTop = Math.Max(boxes1[0], boxes2[0]);
+            var rightBottom = Math.Min(boxes1[2], boxes2[2]);
+            var width = Math.Max(0, rightBottom - leftTop);
+            var topBottom = Math.Max(boxes1[1], boxes2[1]);
+            var bottomTop = Math.Min(boxes1[3], boxes2[3]);
+            var height = Math.Max(0, bottomTop - topBottom);
+            var interArea = width * height;
+            // This is intersection over union of two corner boxes, in the range 0..1.
+            return interArea / (area1 + area2 - interArea);
+        }
+    }
+}
