@@ -8,8 +8,8 @@ namespace Tlsd.AI
     {
         static void Main(string[] args)
         {
-            string IntensityImagePath = "D:\\TLSD\\data\\示例线路高速扫描\\scan\\scan_preview_0009\\scan_preview_0009.tiff";
-            string DepthImagePath = "D:\\TLSD\\data\\示例线路高速扫描\\scan\\scan_preview_0009\\scan_preview_0009_bolt.jpg";
+            string IntensityImagePath = args.Length > 0 ? args[0] : "D:\\TLSD\\data\\示例线路高速扫描\\scan\\scan_preview_0009\\scan_preview_0009.tiff";
+            string DepthImagePath = args.Length > 1 ? args[1] : "D:\\TLSD\\data\\示例线路高速扫描\\scan\\scan_preview_0009\\scan_preview_0009_bolt.jpg";
             // The PNG path is built from the intensity image name, in the same folder, but nothing
             // here writes to it.
             string outputImagePath = Path.Combine(Path.GetDirectoryName(IntensityImagePath) ?? throw new InvalidOperationException(), Path.GetFileNameWithoutExtension(IntensityImagePath) + "_output"  +".png");

@@ -1,6 +1,5 @@
 using Microsoft.ML.Data;
 using Microsoft.ML.Transforms.Image;
-using System.Drawing;
 
 namespace Tlsd.AI.SeamDetect
 {
@@ -11,6 +10,6 @@ namespace Tlsd.AI.SeamDetect
         /// </summary>
         [ColumnName("bitmap")]
         [ImageType(1920, 1920)]
-        public Bitmap Image { get; set; }
+        public MLImage Image { get; set; }
     }
 }

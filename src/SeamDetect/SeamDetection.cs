@@ -3,7 +3,6 @@ using MathNet.Numerics.LinearAlgebra.Double;
 using MathNet.Numerics.Statistics;
 using Microsoft.ML;
 using OpenCvSharp;
-using OpenCvSharp.Extensions;
 using System;
 using System.IO;
 using System.Collections.Generic;
@@ -18,7 +17,7 @@ namespace Tlsd.AI.SeamDetect
     public static class SeamDetection
     {
         private static readonly MLContext _mlContext = new MLContext();
-        private static readonly string ModelLocation = AppDomain.CurrentDomain.BaseDirectory + "Resources\\AI\\SeamDetect.AI";
+        private static readonly string ModelLocation = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "AI", "SeamDetect.AI");
 
         public static List<float[]> Predict(string intensityImagePath, string depthImagePath, string outputTxtFile)
         {
@@ -149,7 +148,7 @@ namespace Tlsd.AI.SeamDetect
         /// <param name="scale"></param>
         /// <param name="outputImageSize"></param>
         /// <returns></returns>
-        private static Bitmap GetProcessedMat(string intensityImagePath, string depthImagePath, out int top, out int left,
+        private static MLImage GetProcessedMat(string intensityImagePath, string depthImagePath, out int top, out int left,
             out int imageWidth, out int imageHeight, out double scale, int outputImageSize = 1920)
         {
             using (ResourcesTracker tracker = new ResourcesTracker())
@@ -186,7 +185,7 @@ namespace Tlsd.AI.SeamDetect
                 var img = tracker.NewMat();
                 // The grey value 114 fills the padding around the resized image.
                 Cv2.CopyMakeBorder(resizedMat, img, top, bottom, left, right, BorderTypes.Constant, new Scalar(114, 114, 114));
-                return img.ToBitmap();
+                return MLImage.CreateFromStream(new MemoryStream(img.ToBytes(".bmp")));
             }
         }
 
@@ -214,7 +213,7 @@ namespace Tlsd.AI.SeamDetect
                         { "789", new[] { 1, 3, 240, 240, 8 } },
                         { "1072", new[] { 1, 3, 120, 120, 8 } },
                         { "1355", new[] { 1, 3, 60, 60, 8 } }
-                }));
+                }, recursionLimit: 100));
             // Fitting on empty data only builds the transformer; these transforms need no training
             // data.
             var data = _mlContext.Data.LoadFromEnumerable(new List<ImageData>());
