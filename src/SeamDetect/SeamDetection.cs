@@ -25,9 +25,12 @@ namespace Tlsd.AI.SeamDetect
             double scale;
             // The image is letterboxed into a 1920x1920 square. The top and left padding and the
             // scale are returned so boxes can be mapped back to source pixels.
-            var img = GetProcessedMat(intensityImagePath, depthImagePath, out top, out left, out imageWidth, out imageHeight, out scale, 1920);
-            // A new prediction engine and a refitted pipeline are created on every call.
-            var sse = _mlContext.Model.CreatePredictionEngine<ImageData, PredictionData>(LoadModel(ModelLocation));
+            using var img = GetProcessedMat(intensityImagePath, depthImagePath, out top, out left, out imageWidth, out imageHeight, out scale, 1920);
+            // A new prediction engine and a refitted pipeline are created on every call, and both
+            // are disposed, with the ONNX session, when the call returns.
+            var model = LoadModel(ModelLocation);
+            using var modelDisposer = model as IDisposable;
+            using var sse = _mlContext.Model.CreatePredictionEngine<ImageData, PredictionData>(model);
             var result = sse.Predict(new ImageData { Image = img });
             // Each result is {x1, y1, x2, y2, class} in letterboxed pixel coordinates.
             var results = result.GetResults();
