@@ -11,25 +11,25 @@ namespace Tlsd.AI.SeamDetect
     {
         [ColumnName("789")]
         [VectorType(1, 3, 240, 240, 8)]
-        public float[] Identity { get; set; }
+        public float[] Grid240 { get; set; }
 
         [ColumnName("output")]
         [VectorType(1, 226800, 8)]
-        public float[] Identity0 { get; set; }
+        public float[] Output { get; set; }
 
         [ColumnName("1072")]
         [VectorType(1, 3, 120, 120, 8)]
-        public float[] Identity1 { get; set; }
+        public float[] Grid120 { get; set; }
 
         [ColumnName("1355")]
         [VectorType(1, 3, 60, 60, 8)]
-        public float[] Identity2 { get; set; }
+        public float[] Grid60 { get; set; }
 
         private readonly string[] labels = new string[] { "right", "left", "ring"};
         public List<float[]> GetResults(float scoreThreshold = 0.001f, float iouThreshold = 0.1f, float finalThreshold = 0.1f)
         {
             var clsColNum = labels.Length;
-            var outputList = new List<float[]> { Identity0, Identity, Identity1, Identity2 };
+            var outputList = new List<float[]> { Output, Grid240, Grid120, Grid60 };
             var output = outputList[0];
             // Each row has 8 values: cx, cy, w, h, objectness, then one score per label. The
             // "output" tensor gives 226800 rows.

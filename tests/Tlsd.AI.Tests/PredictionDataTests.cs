@@ -9,7 +9,7 @@ namespace Tlsd.AI.Tests
         // Each row: cx, cy, w, h, objectness, scores of right, left, ring.
         private static PredictionData Rows(params float[][] rows)
         {
-            return new PredictionData { Identity0 = rows.SelectMany(r => r).ToArray() };
+            return new PredictionData { Output = rows.SelectMany(r => r).ToArray() };
         }
 
         [Fact]
