@@ -29,8 +29,7 @@ namespace Tlsd.AI.SeamDetect
         public List<float[]> GetResults(float scoreThreshold = 0.001f, float iouThreshold = 0.1f, float finalThreshold = 0.1f)
         {
             var clsColNum = labels.Length;
-            var outputList = new List<float[]> { Output, Grid240, Grid120, Grid60 };
-            var output = outputList[0];
+            var output = Output;
             // Each row has 8 values: cx, cy, w, h, objectness, then one score per label. The
             // "output" tensor gives 226800 rows.
             var output2 = new float[output.Length / (clsColNum + 5), clsColNum + 5];
@@ -44,7 +43,7 @@ namespace Tlsd.AI.SeamDetect
                 {
                     var clsScore = output2.GetRow(i).Skip(5).ToArray();
                     //2、Filter out boxes containing no seams
-                    if ((float)clsScore.Maximum() * output2[i, 4] > finalThreshold)
+                    if (clsScore.Maximum() * output2[i, 4] > finalThreshold)
                     {
                         // This converts centre and size to corners, e.g. cx 100, w 20 gives x1 90,
                         // x2 110.
@@ -54,7 +53,7 @@ namespace Tlsd.AI.SeamDetect
                         var y2 = output2[i, 1] + output2[i, 3] / 2;
                         // Layout is {x1, y1, x2, y2, class index, score}. Only the first five
                         // values are kept after NMS.
-                        results.Add(new float[] { x1, y1, x2, y2, clsScore.IndexOf(clsScore.Maximum()), (float)clsScore.Maximum() * output2[i, 4] });
+                        results.Add(new float[] { x1, y1, x2, y2, clsScore.IndexOf(clsScore.Maximum()), clsScore.Maximum() * output2[i, 4] });
                     }
                 }
             }

@@ -220,8 +220,7 @@ namespace Tlsd.AI.SeamDetect
             // Fitting on empty data only builds the transformer; these transforms need no training
             // data.
             var data = _mlContext.Data.LoadFromEnumerable(new List<ImageData>());
-            var model = pipeline.Fit(data);
-            return model;
+            return pipeline.Fit(data);
         }
 
         private static void PostProcess(List<float[]> data, int top, int left, double scale)
