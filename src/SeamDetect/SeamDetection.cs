@@ -30,8 +30,8 @@ namespace Tlsd.AI.SeamDetect
             // are disposed, with the ONNX session, when the call returns.
             var model = LoadModel(ModelLocation);
             using var modelDisposer = model as IDisposable;
-            using var sse = _mlContext.Model.CreatePredictionEngine<ImageData, PredictionData>(model);
-            var result = sse.Predict(new ImageData { Image = img });
+            using var predictionEngine = _mlContext.Model.CreatePredictionEngine<ImageData, PredictionData>(model);
+            var result = predictionEngine.Predict(new ImageData { Image = img });
             // Each result is {x1, y1, x2, y2, class} in letterboxed pixel coordinates.
             var results = result.GetResults();
             //1、检测出的接缝为空，删除文件并创建空文件
@@ -47,19 +47,19 @@ namespace Tlsd.AI.SeamDetect
 
             //3、保存结果txt文件
 
-            List<float> xList_wheel = new List<float>();
+            List<float> xList = new List<float>();
             foreach (var res in results)
             {
-                xList_wheel.Add(res[0]);
-                xList_wheel.Add(res[2]);
+                xList.Add(res[0]);
+                xList.Add(res[2]);
             }
 
             var colrowList = new List<float[]>();
 
-            for (int i = 0; i < xList_wheel.Count; i++)
+            for (int i = 0; i < xList.Count; i++)
             {
                 // After mapping back, edges that fall outside the source image width are dropped.
-                if (xList_wheel[i] > imageWidth || xList_wheel[i] < 0)
+                if (xList[i] > imageWidth || xList[i] < 0)
                 {
                     continue;
                 }
@@ -68,9 +68,9 @@ namespace Tlsd.AI.SeamDetect
                 {
                     // Exact float equality works here because PostProcess snaps edges to shared
                     // cluster centres. A left edge is paired with its box's bottom y (res[3]).
-                    if (xList_wheel[i] == res[0])
+                    if (xList[i] == res[0])
                     {
-                        colrowList.Add(new float[] { xList_wheel[i], res[3] });
+                        colrowList.Add(new float[] { xList[i], res[3] });
                         flag = true;
                         break;
                     }
@@ -78,7 +78,7 @@ namespace Tlsd.AI.SeamDetect
                 if (!flag)
                 {
                     // Right edges, and edges matching no left edge, get -1 as their row value.
-                    colrowList.Add(new float[] { xList_wheel[i], -1 });
+                    colrowList.Add(new float[] { xList[i], -1 });
                 }
             }
                 
@@ -115,14 +115,14 @@ namespace Tlsd.AI.SeamDetect
                 tempData.Sort();
                 var eqlv_data_list = new List<float> { };
                 eqlv_data_list.Add(tempData[0]);
-                float dist = tempData[0];
+                float clusterStart = tempData[0];
                 tempData.RemoveAt(0);
                 for (int i = 0; i < tempData.Count; i++)
                 {
                     // Each value is compared with the cluster's first value, so a cluster spans
                     // less than epsilon. Because the data is sorted, the first miss ends the
                     // cluster.
-                    if (Math.Abs(dist - tempData[i]) < epsilon)
+                    if (Math.Abs(clusterStart - tempData[i]) < epsilon)
                     {
                         eqlv_data_list.Add(tempData[i]);
                         tempData.RemoveAt(i);
