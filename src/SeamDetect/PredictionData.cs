@@ -118,16 +118,16 @@ namespace Tlsd.AI.SeamDetect
         {
             return (box[2] - box[0]) * (box[3] - box[1]);
         }
-        private static float BoxIoU(float[] boxes1, float[] boxes2)
+        private static float BoxIoU(float[] box1, float[] box2)
         {
-            var area1 = box_area(boxes1);
-            var area2 = box_area(boxes2);
-            var leftTop = Math.Max(boxes1[0], boxes2[0]);
-            var rightBottom = Math.Min(boxes1[2], boxes2[2]);
-            var width = Math.Max(0, rightBottom - leftTop);
-            var topBottom = Math.Max(boxes1[1], boxes2[1]);
-            var bottomTop = Math.Min(boxes1[3], boxes2[3]);
-            var height = Math.Max(0, bottomTop - topBottom);
+            var area1 = box_area(box1);
+            var area2 = box_area(box2);
+            var interLeft = Math.Max(box1[0], box2[0]);
+            var interRight = Math.Min(box1[2], box2[2]);
+            var width = Math.Max(0, interRight - interLeft);
+            var interTop = Math.Max(box1[1], box2[1]);
+            var interBottom = Math.Min(box1[3], box2[3]);
+            var height = Math.Max(0, interBottom - interTop);
             var interArea = width * height;
             // This is intersection over union of two corner boxes, in the range 0..1.
             return interArea / (area1 + area2 - interArea);
